@@ -8,7 +8,6 @@ using System.Web.UI.HtmlControls;
 
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Administration.Claims;
 
 
 

@@ -12,7 +12,6 @@ using System.Net.Security;
 using System.Data;
 using System.Globalization;
 using Microsoft.Exchange.WebServices.Data;
-using Microsoft.Exchange.WebServices.Autodiscover;
 using System.Security.Principal;
 using System.Web;
 

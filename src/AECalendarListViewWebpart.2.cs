@@ -14,13 +14,9 @@ using ExWs = Microsoft.Exchange.WebServices.Data;
 
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Administration.Claims;
-using Microsoft.SharePoint.Client.Taxonomy;
-using Microsoft.SharePoint.Client.Utilities;
 
 
 using System.ComponentModel;

@@ -15,10 +15,8 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
 using Exchange = Microsoft.Exchange.WebServices.Data;
-using EWSProxies = EWSProxies;
 using System.Web.Services.Protocols;
 
 namespace AECalendarListViewWebpart
