@@ -1,7 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -118,22 +118,24 @@ namespace AECalendarListViewWebpart
             }
             if (groupByCalendar && names[0] != "Calendar") { names.Insert(0, "Calendar"); forms.Insert(0, ""); }
 
-            string needs = "";
-            foreach (string format in forms)
-            {
-                if (!format.StartsWith("=")) continue;
-                foreach (Match m in Regex.Matches(format, @"\{(\w+)\}")) needs += m.Groups[1].Value + ";";
-                if (format.Contains("[time]") || format.Contains("[date]")) needs += "StartTime;";
-                if (format.Contains("[until]")) needs += "EndTime;";
-                if (format == "=datebox") needs += "StartTime;Calendar;";
-            }
             List<string> hidden = new List<string>();
-            foreach (string name in needs.Split(';'))
+            for (int i = 0; i < names.Count; i++)
             {
-                if (name == "" || name == "v" || names.Contains(name)) continue;
-                names.Add(name);
-                forms.Add("");
-                hidden.Add(name);
+                if (!forms[i].StartsWith("=")) continue;
+                string needs = "";
+                foreach (Match m in Regex.Matches(forms[i], @"\{(\w+)\}")) needs += m.Groups[1].Value + ";";
+                if (forms[i].Contains("[time]") || forms[i].Contains("[date]")) needs += "StartTime;";
+                if (forms[i].Contains("[until]")) needs += "EndTime;";
+                if (forms[i] == "=datebox") needs += "StartTime;Calendar;";
+                // An "=html" column's cell is replaced by its html, so only its own entry or a
+                // column without html still holds the value.
+                foreach (string name in needs.Split(';'))
+                {
+                    if (name == "" || name == "v" || name == names[i] || Enumerable.Range(0, names.Count).Any(j => names[j] == name && !forms[j].StartsWith("="))) continue;
+                    names.Add(name);
+                    forms.Add("");
+                    hidden.Add(name);
+                }
             }
 
             columns = names.ToArray();

@@ -47,11 +47,11 @@ namespace Microsoft.SharePoint.WebControls
         }
 
         /// <summary>A row written as given, so that its cell is its first child.</summary>
-        private class GroupRow : TableRow
+        private class GroupRow : GridViewRow
         {
             private readonly string html;
 
-            public GroupRow(string html)
+            public GroupRow(string html) : base(-1, -1, DataControlRowType.DataRow, DataControlRowState.Normal)
             {
                 this.html = html;
             }

@@ -67,15 +67,15 @@ namespace AECalendarListViewWebpart.Tests
                 script + "<html><head runat=\"server\"><title>t</title></head><body><form runat=\"server\">" +
                 "<WebPartPages:WebPartZone runat=\"server\" ID=\"Zone\"><AE:AECalendarListView runat=\"server\" ID=\"" + id + "\" Title=\"" + id + "\" " +
                 attributes + " /></WebPartPages:WebPartZone></form></body></html>");
-            return new WebClient().DownloadString(Url + id + ".aspx" + query);
+            string r = new WebClient().DownloadString(Url + id + ".aspx" + query); File.WriteAllText("/tmp/aecv-" + id + ".html", r); return r;
         }
 
         /// <summary>Posts the page's form back with the given fields added.</summary>
         public string PostBack(string html, string action, NameValueCollection fields)
         {
             foreach (Match m in Regex.Matches(html, "<input type=\"hidden\" name=\"(\\w+)\" id=\"\\w+\" value=\"([^\"]*)\""))
-                fields.Add(m.Groups[1].Value, m.Groups[2].Value);
-            return System.Text.Encoding.UTF8.GetString(new WebClient().UploadValues(Url + action, fields));
+                if (fields[m.Groups[1].Value] == null) fields.Add(m.Groups[1].Value, m.Groups[2].Value);
+            string r = System.Text.Encoding.UTF8.GetString(new WebClient().UploadValues(Url + action, fields)); File.WriteAllText("/tmp/aecv-post.html", r); return r;
         }
 
         public void Dispose()
