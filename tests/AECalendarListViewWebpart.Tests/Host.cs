@@ -18,6 +18,9 @@ namespace AECalendarListViewWebpart.Tests
     {
         public readonly string Site = Path.Combine(Path.GetTempPath(), "aecv-" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
+        /// <summary>The part's Exchange settings: the service account and the test store.</summary>
+        public readonly string Account = "Username='svc' Password='secret' MailDomain='contoso.test' ";
+        public readonly string Exchange;
         private readonly Process fastcgi, nginx;
 
         public Host()
@@ -37,6 +40,7 @@ namespace AECalendarListViewWebpart.Tests
 
             int port = FreePort(), fastcgiPort = FreePort();
             Url = "http://127.0.0.1:" + port + "/";
+            Exchange = Account + "Domain='file://" + Site + "/store.xml' ";
             File.WriteAllText(Path.Combine(Site, "nginx.conf"), File.ReadAllText(Path.Combine(root, "example/nginx.conf"))
                 .Replace("@SITE@", Site).Replace("@PORT@", port.ToString()).Replace("@FASTCGI@", fastcgiPort.ToString()));
             fastcgi = Process.Start(new ProcessStartInfo("fastcgi-mono-server4", "/applications=/:" + Site + " /socket=tcp:127.0.0.1:" + fastcgiPort) { UseShellExecute = false, RedirectStandardOutput = true });
@@ -67,7 +71,7 @@ namespace AECalendarListViewWebpart.Tests
                 script + "<html><head runat=\"server\"><title>t</title></head><body><form runat=\"server\">" +
                 "<WebPartPages:WebPartZone runat=\"server\" ID=\"Zone\"><AE:AECalendarListView runat=\"server\" ID=\"" + id + "\" Title=\"" + id + "\" " +
                 attributes + " /></WebPartPages:WebPartZone></form></body></html>");
-            string r = new WebClient().DownloadString(Url + id + ".aspx" + query); File.WriteAllText("/tmp/aecv-" + id + ".html", r); return r;
+            return new WebClient().DownloadString(Url + id + ".aspx" + query);
         }
 
         /// <summary>Posts the page's form back with the given fields added.</summary>
@@ -75,12 +79,12 @@ namespace AECalendarListViewWebpart.Tests
         {
             foreach (Match m in Regex.Matches(html, "<input type=\"hidden\" name=\"(\\w+)\" id=\"\\w+\" value=\"([^\"]*)\""))
                 if (fields[m.Groups[1].Value] == null) fields.Add(m.Groups[1].Value, m.Groups[2].Value);
-            string r = System.Text.Encoding.UTF8.GetString(new WebClient().UploadValues(Url + action, fields)); File.WriteAllText("/tmp/aecv-post.html", r); return r;
+            return System.Text.Encoding.UTF8.GetString(new WebClient().UploadValues(Url + action, fields));
         }
 
         public void Dispose()
         {
-            nginx.Kill();
+            Process.Start("nginx", "-c " + Site + "/nginx.conf -s stop").WaitForExit();
             fastcgi.Kill();
             Directory.Delete(Site, true);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace AECalendarListViewWebpart.Tests
@@ -23,6 +24,14 @@ namespace AECalendarListViewWebpart.Tests
             string.Concat(Enumerable.Range(1, 11).Select(i => "<PublicFolder Name='Archive " + i + "'/>")) +
             "<PublicFolder Name='Events'><PublicFolder Name='Holidays'>" + Event("Company holiday", Day(5, 0), 24, "Status='NoData'") +
             "</PublicFolder></PublicFolder></Exchange>";
+
+        public static readonly CultureInfo US = CultureInfo.GetCultureInfo("en-US");
+
+        /// <summary>The range as the trace shows it.</summary>
+        public static string Range(DateTime from, DateTime to)
+        {
+            return "Range=" + from.ToString(US) + " - " + to.ToString(US);
+        }
 
         /// <summary>A local time, days from today.</summary>
         public static DateTime Day(int days, double hour)
