@@ -23,7 +23,6 @@ namespace AECalendarListViewWebpart
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
-            EnsureChildControls();
             if (isDisabled || firstLoad) return;
             if (trace) debugLog += "<li><b>PreRender</b>";
 

@@ -165,10 +165,6 @@ namespace Microsoft.Exchange.WebServices.Data
         private readonly TimeZoneInfo timeZone;
         private XElement store;
 
-        public ExchangeService(ExchangeVersion requestedServerVersion) : this(requestedServerVersion, TimeZoneInfo.Local)
-        {
-        }
-
         public ExchangeService(ExchangeVersion requestedServerVersion, TimeZoneInfo timeZone)
         {
             this.timeZone = timeZone;
