@@ -21,7 +21,7 @@ namespace AECalendarListViewWebpart.Tests
         /// <summary>The part's Exchange settings: the service account and the test store.</summary>
         public readonly string Account = "Username='svc' Password='secret' MailDomain='contoso.test' ";
         public readonly string Exchange;
-        private readonly Process fastcgi, nginx;
+        private readonly Process fastcgi;
 
         public Host()
         {
@@ -43,8 +43,8 @@ namespace AECalendarListViewWebpart.Tests
             Exchange = Account + "Domain='file://" + Site + "/store.xml' ";
             File.WriteAllText(Path.Combine(Site, "nginx.conf"), File.ReadAllText(Path.Combine(root, "example/nginx.conf"))
                 .Replace("@SITE@", Site).Replace("@PORT@", port.ToString()).Replace("@FASTCGI@", fastcgiPort.ToString()));
-            fastcgi = Process.Start(new ProcessStartInfo("fastcgi-mono-server4", "/applications=/:" + Site + " /socket=tcp:127.0.0.1:" + fastcgiPort) { UseShellExecute = false, RedirectStandardOutput = true });
-            nginx = Process.Start(new ProcessStartInfo("nginx", "-c " + Site + "/nginx.conf") { UseShellExecute = false });
+            fastcgi = Process.Start(new ProcessStartInfo("fastcgi-mono-server4", "/applications=/:" + Site + " /socket=tcp:127.0.0.1:" + fastcgiPort) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo("nginx", "-c " + Site + "/nginx.conf") { UseShellExecute = false });
             for (int i = 0; ; i++)
             {
                 try { new WebClient().DownloadString(Url + "store.xml"); break; }
