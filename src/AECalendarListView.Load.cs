@@ -32,7 +32,7 @@ namespace AECalendarListViewWebpart
                 BoundField field = new BoundField();
                 field.DataField = columns[i];
                 field.HeaderText = headers[i];
-                if (Array.IndexOf(hiddens, columns[i]) >= 0)
+                if (i >= columns.Length - hiddens.Length)
                     field.ItemStyle.CssClass = field.HeaderStyle.CssClass = "AEELhidden";
                 gridView.Columns.Add(field);
             }

@@ -90,9 +90,10 @@ namespace AECalendarListViewWebpart.Tests
             Assert.Contains("<td>Customer call</td>", html);
 
             html = host.Get("upcoming", host.Exchange + "Users='Anna|anna=#fde2e2' Template='Upcoming' Options='itemlink=/cal/{calendar},open,_blank'", "?wp=1");
-            Assert.Contains("<div class=AEELdatebox style='width:50px;height:45px;border:1px solid silver;text-align:center;font:13px Segoe UI;padding-top:5px;background:#fde2e2'><p style='margin-top:7px'>Today</p></div>", html);
+            Assert.Contains("<td style=\"width:3%\"><div class=AEELdatebox style='width:50px;height:45px;border:1px solid silver;text-align:center;font:13px Segoe UI;padding-top:5px;background:#fde2e2'><p style='margin-top:7px'>Today</p></div>", html);
             Assert.Contains("<b><a href='/cal/Anna' title='open' target=_blank>Team meeting</a></b><br>9:00 AM - 10:00 AM", html);
             Assert.Contains(".AEELhidden {display:none}", html);
+            Assert.Contains("</div></td><td class=\"AEELhidden\">Anna</td><td class=\"AEELhidden\">", html);
 
             html = host.Get("custom", host.Exchange + "Users='anna' Template='<div class=ev>{Subject} at {StartTime:HH:mm}</div>'", "?wp=1");
             Assert.Contains("<td><div class=ev>Team meeting at 09:00</div></td>", html);
