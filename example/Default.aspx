@@ -8,7 +8,7 @@
 <form runat="server">
 <WebPartPages:WebPartZone runat="server" ID="Main">
   <AE:AECalendarListView runat="server" ID="Calendars" Title="Team Calendars"
-    Username="svc@contoso.test" Password="example" Domain="http://127.0.0.1:8080/store.xml" MailDomain="contoso.test"
+    Username="svc@contoso.test" Password="example" Domain="http://127.0.0.1:@PORT@/store.xml" MailDomain="contoso.test"
     Users="Anna Berg|anna=#fde2e2;Sales" PublicFolders="Events/Holidays"
     Template="Calendar;StartTime;EndTime;Subject;Location;BusyType:color" ShowHeaderRow="true"
     CategoryColors="Internal=#3a7bd5;Customer=#e67e22" Options="nbrdays=14" />
