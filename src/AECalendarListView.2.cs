@@ -151,15 +151,6 @@ namespace AECalendarListViewWebpart
                         else if (!string.IsNullOrEmpty(value))
                         {
 
-                            if (value.Contains("&lt;"))
-                            {
-                                value = value.Replace("&lt;", "<");
-                                value = value.Replace("&gt;", ">");
-                                value = value.Replace("&amp;", "&");
-                                value = value.Replace("&quot;", "\"");
-                                e.Row.Cells[x].Text = value;
-                            }
-
                             if (!showUpcomingEvents)
                             {
                                 if (columns[i] == "StartTime" || columns[i] == "EndTime")
@@ -369,14 +360,6 @@ namespace AECalendarListViewWebpart
                                 if (gridView.AllowGrouping) { pos++; }
                                 string v = e.Row.Cells[pos].Text;
                                 if (trace) { debugLog += "|" + v; }
-                                /* Replaces */
-                                if (v.Contains("&lt;"))
-                                {
-                                    v = v.Replace("&lt;", "<");
-                                    v = v.Replace("&gt;", ">");
-                                    v = v.Replace("&amp;", "&");
-                                    v = v.Replace("&quot;", "'");
-                                }
 
                                 if (columns[c] == "StartTime")
                                 {

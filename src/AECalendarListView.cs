@@ -449,26 +449,28 @@ namespace AECalendarListViewWebpart
                 httpRequest.PreAuthenticate = false;
 
                 // Get response handle.
-                HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse();
-                if ((httpResponse.StatusCode == HttpStatusCode.MovedPermanently) || (httpResponse.StatusCode == HttpStatusCode.Found))
+                using (HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse())
                 {
-                    string redirectUri = httpResponse.Headers["Location"];
-                    bool redirection = false;
-                    if (!String.IsNullOrEmpty(redirectUri))
+                    if ((httpResponse.StatusCode == HttpStatusCode.MovedPermanently) || (httpResponse.StatusCode == HttpStatusCode.Found))
                     {
-                        UriBuilder builder = new UriBuilder(redirectUri);
-                        redirection =
-                            (String.Compare(builder.Scheme, "https", true) == 0) &&
-                            (String.Compare(builder.Path, AutodiscoverPath, true) == 0);
+                        string redirectUri = httpResponse.Headers["Location"];
+                        bool redirection = false;
+                        if (!String.IsNullOrEmpty(redirectUri))
+                        {
+                            UriBuilder builder = new UriBuilder(redirectUri);
+                            redirection =
+                                (String.Compare(builder.Scheme, "https", true) == 0) &&
+                                (String.Compare(builder.Path, AutodiscoverPath, true) == 0);
+                        }
+                        if (redirection)
+                        {
+                            if (trace) debugLog += "<li>'" + uriCheck + "' returns valid redirect url '" + redirectUri + "'";
+                            return redirectUri;
+                        }
+                        else if (trace) debugLog += "<li>'" + uriCheck + "' returns invalid redirect url '" + redirectUri + "'";
                     }
-                    if (redirection)
-                    {
-                        if (trace) debugLog += "<li>'" + uriCheck + "' returns valid redirect url '" + redirectUri + "'";
-                        return redirectUri;
-                    }
-                    else if (trace) debugLog += "<li>'" + uriCheck + "' returns invalid redirect url '" + redirectUri + "'";
+                    else if (trace) debugLog += "<li>'" + uriCheck + "' is not configured for redirection";
                 }
-                else if (trace) debugLog += "<li>'" + uriCheck + "' is not configured for redirection";
             }
             catch (WebException e)
             {
@@ -592,10 +594,8 @@ namespace AECalendarListViewWebpart
         private void weekView_Click(object sender, ImageClickEventArgs e)
         {
             curView = 2;
-            // Moves to the Monday of the current week, counting Sunday as day 0. On a Sunday the
-            // result is the next day, because 1 - 0 = +1, not the Monday six days before. On a
-            // Wednesday it is 1 - 3 = -2, giving Monday of the same week.
-            curDate = DateTime.Today.AddDays((int)DayOfWeek.Monday - (int)DateTime.Today.DayOfWeek);
+            // Moves to the Monday of the current week: a Sunday goes back six days, a Wednesday two.
+            curDate = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
             ViewState[vsCurDate] = curDate.ToShortDateString();
             ViewState[vsCurView] = 2;
             overrideDateFilter = true;

@@ -205,11 +205,11 @@ namespace AECalendarListViewWebpart
                     writer.Write("<p style='width:100%;margin-top:7px;margin-bottom:3px;border-bottom:1px solid silver'></p>");
                     writer.Write("<table cellpadding=0 cellspacing=2><tr>");
                     // Only the first four free/busy entries are shown, and the fifth is added when
-                    // freeBusyElsewhere is set. busyColors and busyTypes must therefore hold at
-                    // least nbr entries.
+                    // freeBusyElsewhere is set. busyColors must therefore hold at least nbr
+                    // entries; a shorter localization shows fewer.
                     int nbr = 4;
                     if (freeBusyElsewhere == true) nbr = 5;
-                    for (int i = 0; i < nbr; i++)
+                    for (int i = 0; i < nbr && i < busyTypes.Length; i++)
                     {
                         writer.Write("<td style='width:14px;padding-left:5px'><span style='background-color:" + busyColors[i] + ";display:inline-block;height:11px;width:11px;vertical-align:sub'>&nbsp;&nbsp;&nbsp;</span></td><td style='font-size:12px'>&nbsp;" + busyTypes[i] + "&nbsp;&nbsp;</td>");
                     }
@@ -337,9 +337,9 @@ namespace AECalendarListViewWebpart
             // SP2013 dialog boxes don't respond without this
             if (SPVersion >= 15)
             {
-                errorLog += "<script type=\"text/javascript\">\n";
-                errorLog += "SP.SOD.executeFunc('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', null);\n";
-                errorLog += "</script>\n";
+                writer.Write("<script type=\"text/javascript\">\n");
+                writer.Write("SP.SOD.executeFunc('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', null);\n");
+                writer.Write("</script>\n");
             }
 
             if (!string.IsNullOrEmpty(footer))

@@ -101,7 +101,7 @@ namespace AECalendarListViewWebpart
             isSPFx = !string.IsNullOrEmpty(squery);
             pageSize = _PageSize;
             if (isTile && HttpContext.Current.Request.QueryString["max"] != null)
-                pageSize = int.Parse(HttpContext.Current.Request.QueryString["max"]);
+                int.TryParse(HttpContext.Current.Request.QueryString["max"], out pageSize);
 
             if (_Template == "Upcoming" || _Template == "List")
                 nbrDaysToShow = 7;
@@ -289,7 +289,8 @@ namespace AECalendarListViewWebpart
             if (string.IsNullOrEmpty(loc))
                 loc = "free;tentative;busy;out of office;Week of;working elsewhere;all day;Today;Tomorrow";
             busyTypes = loc.Split(';');
-            weekOf = busyTypes[4];
+            if (busyTypes.Length > 4)
+                weekOf = busyTypes[4];
             if (busyTypes.Length > 5)
                 busyTypes[4] = busyTypes[5];
             if (busyTypes.Length > 6)
@@ -351,7 +352,7 @@ namespace AECalendarListViewWebpart
                 {
                     curDate = datesession;
                     if (curView == AEFC_VIEW_WEEK)
-                        curDate = curDate.AddDays(1 - (int)curDate.DayOfWeek);
+                        curDate = curDate.AddDays(-(((int)curDate.DayOfWeek + 6) % 7));
                     if (curView == AEFC_VIEW_MONTH)
                         curDate = new DateTime(curDate.Year, curDate.Month, 1, 0, 0, 0);
                     this.ViewState[vsCurDate] = curDate.ToShortDateString();
@@ -362,7 +363,7 @@ namespace AECalendarListViewWebpart
                 {
                     curDate = DateTime.Today;
                     if (curView == AEFC_VIEW_WEEK)
-                        curDate = curDate.AddDays(1 - (int)curDate.DayOfWeek);
+                        curDate = curDate.AddDays(-(((int)curDate.DayOfWeek + 6) % 7));
                     if (curView == AEFC_VIEW_MONTH)
                         curDate = new DateTime(curDate.Year, curDate.Month, 1, 0, 0, 0);
                     this.ViewState[vsCurDate] = curDate.ToShortDateString();
@@ -443,7 +444,7 @@ namespace AECalendarListViewWebpart
             {
                 if (empty == "none")
                     empty = "";
-                gridView.EmptyDataText = empty;
+                gridView.EmptyDataText = HttpUtility.HtmlEncode(empty);
             }
 
             if (pageSize > 0)

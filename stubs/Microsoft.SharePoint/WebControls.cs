@@ -12,11 +12,17 @@ namespace Microsoft.SharePoint.WebControls
     /// <summary>
     /// A GridView that can group its rows by one field. With grouping on, every row gets one
     /// leading cell, and a group row goes before each data row whose GroupField value differs
-    /// from the row before; its link toggles the rows of its group.
+    /// from the row before; its link toggles the rows of its group. Its pager template is empty
+    /// until the part sets it to null to show the pager.
     /// </summary>
     public class SPGridView : GridView
     {
         private object lastGroup;
+
+        public SPGridView()
+        {
+            PagerTemplate = new CompiledTemplateBuilder(delegate { });
+        }
 
         public bool AllowGrouping { get; set; }
         public string GroupField { get; set; }

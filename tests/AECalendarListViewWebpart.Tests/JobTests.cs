@@ -24,6 +24,7 @@ namespace AECalendarListViewWebpart.Tests
             Assert.True(html.IndexOf("Team meeting") < html.IndexOf("<td>Ben Ross</td><td>Sales review</td>"));
             Assert.True(html.IndexOf("Sales review") < html.IndexOf("Customer visit"));
             Assert.Contains("Evaluation Version", html);
+            Assert.Contains("SP.SOD.executeFunc('sp.ui.dialog.js'", html);
         }
 
         [Fact]
@@ -59,7 +60,7 @@ namespace AECalendarListViewWebpart.Tests
         {
             string html = host.Get("navigate", host.Exchange + "Users='anna' ShowButtons='true' Options='view=week|trace=1'", "", "",
                 "EnableEventValidation=\"false\"");
-            DateTime monday = DateTime.Today.AddDays(1 - (int)DateTime.Today.DayOfWeek);
+            DateTime monday = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
             Assert.Contains(TestData.Range(monday, monday.AddDays(7)), html);
             html = host.PostBack(html, "navigate.aspx", new NameValueCollection { { "navigate$AEECcalnext.x", "3" }, { "navigate$AEECcalnext.y", "3" } });
             Assert.Contains("NextButton clicked", html);
@@ -98,8 +99,9 @@ namespace AECalendarListViewWebpart.Tests
             html = host.Get("custom", host.Exchange + "Users='anna' Template='<div class=ev>{Subject} at {StartTime:HH:mm}</div>'", "?wp=1");
             Assert.Contains("<td><div class=ev>Team meeting at 09:00</div></td>", html);
 
-            html = host.Get("list", host.Exchange + "Users='anna' Template='List'", "?wp=1");
+            html = host.Get("list", host.Exchange + "Users='anna;carla' Template='List'", "?wp=1");
             Assert.Contains("<td>Today 9 AM</td><td>" + string.Format(TestData.US, "<nobr>{0:ddd}, {0:d} 10 AM</nobr>", DateTime.Today) + "</td><td>Team meeting</td><td>Room 1</td>", html);
+            Assert.Contains("<td>Hall &lt;b&gt;4&lt;/b&gt;</td>", html);
             Assert.DoesNotContain("Company holiday", html);
         }
 
@@ -110,6 +112,8 @@ namespace AECalendarListViewWebpart.Tests
             Assert.Contains("<span style='background-color:#ffcc33;display:inline-block;height:12px;cursor:pointer;vertical-align:sub'>", html);
             Assert.Contains("<td style='font-size:12px'>&nbsp;working elsewhere&nbsp;&nbsp;</td></tr></table>", html);
             Assert.Contains("background-color:#e67e22'></div>&nbsp;<span style='font-size:12px'>Customer</span>", html);
+            html = host.Get("localized", host.Exchange + "Users='anna' Template='Subject;BusyType' Localization='frei;mit Vorbehalt;belegt;abwesend'", "?wp=1");
+            Assert.Contains("<td>Customer visit</td><td>abwesend</td>", html);
         }
 
         [Fact]
@@ -246,7 +250,7 @@ namespace AECalendarListViewWebpart.Tests
         public void TheLicenceGateHoldsInPageMode()
         {
             string html = host.Get("gate", host.Exchange + "Users='anna' LicenseKey='ABCD-1234-EFGH'");
-            Assert.Contains("<div id=\"gate\" class=\"AEEL AEWebpart\"><br><style>", html);
+            Assert.Contains("<div id=\"gate\" class=\"AEEL AEWebpart\"><br><script type=\"text/javascript\">", html);
             Assert.DoesNotContain("Team meeting", html);
             Assert.DoesNotContain("Evaluation Version", html);
         }

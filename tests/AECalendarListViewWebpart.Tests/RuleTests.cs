@@ -27,9 +27,10 @@ namespace AECalendarListViewWebpart.Tests
         [Fact]
         public void TemplateEntriesSplitAtTheirFirstMarkAndGetTheirHiddenColumns()
         {
-            string html = host.Get("entries", host.Exchange + "Users='anna' Template='Subject=<u title=a:b>{Subject}</u> in {Location};StartTime:yyyy'", "?wp=1");
+            string html = host.Get("entries", host.Exchange + "Users='anna;carla' Template='Subject=<u title=a:b>{Subject}</u> in {Location};StartTime:yyyy'", "?wp=1");
             Assert.Contains("<td style=\"padding-top:3px\"><u title=a:b>Team meeting</u> in Room 1</td><td>Today 9 AM</td><td class=\"AEELhidden\">Room 1</td>", html);
             Assert.Contains("<td>" + DateTime.Today.AddDays(2).Year + "</td>", html);
+            Assert.Contains("<u title=a:b>Trade fair</u> in Hall &lt;b&gt;4&lt;/b&gt;</td>", html);
         }
 
         [Fact]
@@ -61,6 +62,7 @@ namespace AECalendarListViewWebpart.Tests
             Assert.Contains("(401) Unauthorized", host.Get("password", host.Exchange.Replace("secret", "wrong") + "Users='anna'", "?wp=1"));
             Assert.Contains("Public Folder Error (Events/Nope): public folder 'Nope' not found", host.Get("nofolder", host.Exchange + "PublicFolders='Events/Nope'", "?wp=1"));
             Assert.Contains("Currently no events.", host.Get("nousers", host.Exchange + "Users=''", "?wp=1"));
+            Assert.Contains("&lt;b&gt;None&lt;/b&gt; yet", host.Get("emptytext", host.Exchange + "Users='' Options='empty=<b>None</b> yet'", "?wp=1"));
         }
     }
 }

@@ -20,7 +20,7 @@ namespace AECalendarListViewWebpart.Tests
             Event("Customer visit", Day(2, 13), 2.5, "Location='Berlin' Status='OOF' Categories='Customer;Internal'") +
             "</Mailbox><Mailbox Address='ben@contoso.test'>" + Event("Sales review", Day(1, 11), 1, "Location='Room 2' Status='Tentative'") +
             "</Mailbox><Mailbox Address='carla@contoso.test'>" + Event("Training", Day(0, 0), 24, "Status='Free'") +
-            Event("Trade fair", Day(3, 0), 24, "Location='Hall 4' Status='WorkingElsewhere'") + "</Mailbox>" +
+            Event("Trade fair", Day(3, 0), 24, "Location='Hall &lt;b&gt;4&lt;/b&gt;' Status='WorkingElsewhere'") + "</Mailbox>" +
             string.Concat(Enumerable.Range(1, 11).Select(i => "<PublicFolder Name='Archive " + i + "'/>")) +
             "<PublicFolder Name='Events'><PublicFolder Name='Holidays'>" + Event("Company holiday", Day(5, 0), 24, "Status='NoData'") +
             "</PublicFolder></PublicFolder></Exchange>";
