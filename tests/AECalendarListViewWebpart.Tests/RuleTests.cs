@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AECalendarListViewWebpart.Tests
 {
-    /// <summary>The rules that the jobs rest on: date ranges, the template, busy types, sorting and errors.</summary>
+    /// <summary>The rules that the web part's features rest on: date ranges, the template, busy types, sorting and errors.</summary>
     [Collection("host")]
     public class RuleTests
     {

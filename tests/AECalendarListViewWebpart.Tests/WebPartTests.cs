@@ -5,13 +5,13 @@ using Xunit;
 
 namespace AECalendarListViewWebpart.Tests
 {
-    /// <summary>One test for each job that the web part offers, through pages served by the host.</summary>
+    /// <summary>One test for each thing that the web part does, through pages served by the host.</summary>
     [Collection("host")]
-    public class JobTests
+    public class WebPartTests
     {
         private readonly Host host;
 
-        public JobTests(Host host)
+        public WebPartTests(Host host)
         {
             this.host = host;
         }
