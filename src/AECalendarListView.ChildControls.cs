@@ -26,7 +26,7 @@ namespace AECalendarListViewWebpart
         protected override void CreateChildControls()
         {
             debugLog = "<li><b>CreateChildControls</b>";
-            string qs = "";
+            string wpClass = "";
 
             isDisabled = this.Page.Request.QueryString["AEdisabled"] == "1" || this.Page.Request.QueryString["AEECdisabled"] == "1" || this.Title.EndsWith("/disabled");
             if (isDisabled)
@@ -196,7 +196,7 @@ namespace AECalendarListViewWebpart
                             trace = true;
                         break;
                     case "wpclass":
-                        qs = val;
+                        wpClass = val;
                         break;
                     case "currentyear":
                         showCurrentYear = val == "1";
@@ -250,9 +250,9 @@ namespace AECalendarListViewWebpart
                 imagePath = "/_layouts/15/images/AECalendarListViewWebpart/";
 
             // define web part main class
-            if (!string.IsNullOrEmpty(qs))
+            if (!string.IsNullOrEmpty(wpClass))
             {
-                this.CssClass = qs;
+                this.CssClass = wpClass;
             }
             else
             {
@@ -377,44 +377,44 @@ namespace AECalendarListViewWebpart
 
                 this.Controls.Add(new LiteralControl("<div class=AEECnavigation><table cellpadding=4 class=AEECnavtable><tr><td>"));
 
-                ImageButton ib1 = new ImageButton();
-                ib1.ID = "AEECcalprev";
-                ib1.ToolTip = "previous..";
-                ib1.ImageUrl = imagePath + "prevbuttonltr.gif";
-                ib1.Click += new ImageClickEventHandler(prevButton_Click);
-                this.Controls.Add(ib1);
+                ImageButton prevButton = new ImageButton();
+                prevButton.ID = "AEECcalprev";
+                prevButton.ToolTip = "previous..";
+                prevButton.ImageUrl = imagePath + "prevbuttonltr.gif";
+                prevButton.Click += new ImageClickEventHandler(prevButton_Click);
+                this.Controls.Add(prevButton);
                 this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
 
-                ImageButton ib2 = new ImageButton();
-                ib2.ID = "AEECcalnext";
-                ib2.ToolTip = "next..";
-                ib2.ImageUrl = imagePath + "nextbuttonltr.gif";
-                ib2.Click += new ImageClickEventHandler(nextButton_Click);
-                this.Controls.Add(ib2);
+                ImageButton nextButton = new ImageButton();
+                nextButton.ID = "AEECcalnext";
+                nextButton.ToolTip = "next..";
+                nextButton.ImageUrl = imagePath + "nextbuttonltr.gif";
+                nextButton.Click += new ImageClickEventHandler(nextButton_Click);
+                this.Controls.Add(nextButton);
                 this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
 
-                ImageButton ib3 = new ImageButton();
-                ib3.ID = "AEECcaldayview";
-                ib3.ImageUrl = imagePath + "day.png";
-                ib3.ToolTip = "Day View";
-                ib3.Click += new ImageClickEventHandler(dayView_Click);
-                this.Controls.Add(ib3);
+                ImageButton dayViewButton = new ImageButton();
+                dayViewButton.ID = "AEECcaldayview";
+                dayViewButton.ImageUrl = imagePath + "day.png";
+                dayViewButton.ToolTip = "Day View";
+                dayViewButton.Click += new ImageClickEventHandler(dayView_Click);
+                this.Controls.Add(dayViewButton);
                 this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
 
-                ImageButton ib4 = new ImageButton();
-                ib4.ID = "AEECcalweekview";
-                ib4.ImageUrl = imagePath + "week.png";
-                ib4.ToolTip = "Week View";
-                ib4.Click += new ImageClickEventHandler(weekView_Click);
-                this.Controls.Add(ib4);
+                ImageButton weekViewButton = new ImageButton();
+                weekViewButton.ID = "AEECcalweekview";
+                weekViewButton.ImageUrl = imagePath + "week.png";
+                weekViewButton.ToolTip = "Week View";
+                weekViewButton.Click += new ImageClickEventHandler(weekView_Click);
+                this.Controls.Add(weekViewButton);
                 this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
 
-                ImageButton ib5 = new ImageButton();
-                ib5.ID = "AEECcalmonthview";
-                ib5.ImageUrl = imagePath + "month.png";
-                ib5.ToolTip = "Month View";
-                ib5.Click += new ImageClickEventHandler(monthView_Click);
-                this.Controls.Add(ib5);
+                ImageButton monthViewButton = new ImageButton();
+                monthViewButton.ID = "AEECcalmonthview";
+                monthViewButton.ImageUrl = imagePath + "month.png";
+                monthViewButton.ToolTip = "Month View";
+                monthViewButton.Click += new ImageClickEventHandler(monthView_Click);
+                this.Controls.Add(monthViewButton);
 
                 navTitle = new LiteralControl();
                 this.Controls.Add(navTitle);
@@ -475,12 +475,12 @@ namespace AECalendarListViewWebpart
                 {
                     string domainGrp = n.ToLower();
 
-                    SPWeb x = SPContext.Current.Web;
+                    SPWeb searchWeb = SPContext.Current.Web;
                     if (useGroupsInRootWeb)
-                        x = SPContext.Current.Site.RootWeb;
+                        searchWeb = SPContext.Current.Site.RootWeb;
                     if (trace)
-                        debugLog = debugLog + "<br>searching in Web:" + x.Title;
-                    foreach (SPUser u in x.AllUsers)
+                        debugLog = debugLog + "<br>searching in Web:" + searchWeb.Title;
+                    foreach (SPUser u in searchWeb.AllUsers)
                     {
                         if (u.IsDomainGroup)
                         {

@@ -246,7 +246,7 @@ namespace AECalendarListViewWebpart
                 if (!string.IsNullOrEmpty(defaultTimeZone)) serviceTimeZone = TimeZoneInfo.FindSystemTimeZoneById(defaultTimeZone);
                 service = new ExchangeService(ExchangeVersion.Exchange2010_SP2, serviceTimeZone);
                 service.Credentials = new WebCredentials(_Username, _Password);
-                ServicePointManager.ServerCertificateValidationCallback = TrustAllCertificates;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
                 ExchWebServiceURL = _Domain;
                 if (string.IsNullOrEmpty(ExchWebServiceURL) && office365) ExchWebServiceURL = Office365ServiceURL;
                 ServiceUrlFound = GetAutoDiscoverURL(service, _Username.Contains("@") ? _Username : _Username + "@" + mailDomain);

@@ -394,7 +394,7 @@ namespace AECalendarListViewWebpart
         /// The certificate is accepted only when validation reported no SSL policy errors. The
         /// signature matches RemoteCertificateValidationCallback.
         /// </summary>
-        private static bool TrustAllCertificates(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+        private static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {
             return errors == SslPolicyErrors.None;
         }
@@ -403,7 +403,7 @@ namespace AECalendarListViewWebpart
         /// This has the same rule as the callback above: it returns true only for
         /// SslPolicyErrors.None.
         /// </summary>
-        private static bool AcceptAnyCertificate(object obj, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+        private static bool AcceptValidCertificate(object obj, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {
             return errors == SslPolicyErrors.None;
         }

@@ -159,8 +159,8 @@ namespace AECalendarListViewWebpart
 
                                     bool allday = false;
                                     if ((date.Hour == 0 && date.Minute == 0) || (date.Hour == 1 && date.Minute == 0) || (date.Hour == 23 && date.Minute == 59)) { allday = true; }
-                                    string showCountry = "";
-                                    if (currentLCID == 1031) { showCountry = ":00"; }
+                                    string zeroMinutes = "";
+                                    if (currentLCID == 1031) { zeroMinutes = ":00"; }
                                     if (date.Date == DateTime.Today && columns[i] != "EndTime")
                                     {
                                         if (allday)
@@ -169,7 +169,7 @@ namespace AECalendarListViewWebpart
                                         }
                                         else
                                         {
-                                            e.Row.Cells[x].Text = this.today + " " + string.Format("{0:t}", date).Replace(":00", showCountry);
+                                            e.Row.Cells[x].Text = this.today + " " + string.Format("{0:t}", date).Replace(":00", zeroMinutes);
                                         }
                                     }
                                     else if (date.Date == DateTime.Today.AddDays(1))
@@ -184,7 +184,7 @@ namespace AECalendarListViewWebpart
                                         }
                                         else
                                         {
-                                            e.Row.Cells[x].Text = this.tomorrow + " " + string.Format("{0:t}", date).Replace(":00", showCountry);
+                                            e.Row.Cells[x].Text = this.tomorrow + " " + string.Format("{0:t}", date).Replace(":00", zeroMinutes);
                                         }
                                     }
                                     else if (formats[i].StartsWith(":"))
@@ -215,7 +215,7 @@ namespace AECalendarListViewWebpart
                                         }
                                         else
                                         {
-                                            e.Row.Cells[x].Text = "<nobr>" + string.Format("{0:ddd}", date) + ", " + string.Format("{0:d}", date) + " " + string.Format("{0:t}", date).Replace(":00", showCountry) + "</nobr>";
+                                            e.Row.Cells[x].Text = "<nobr>" + string.Format("{0:ddd}", date) + ", " + string.Format("{0:d}", date) + " " + string.Format("{0:t}", date).Replace(":00", zeroMinutes) + "</nobr>";
                                         }
                                     }
 
