@@ -83,9 +83,6 @@ namespace AECalendarListViewWebpart
                 }
             }
 
-            const int AEFC_VIEW_DAY = 1;
-            const int AEFC_VIEW_WEEK = 2;
-            const int AEFC_VIEW_MONTH = 3;
             int defaultView = AEFC_VIEW_MONTH;
             bool enableJQuery = true;
             string empty = ConfigurationSettings.AppSettings["AEGV_EmptyDataText"];

@@ -206,15 +206,15 @@ namespace AECalendarListViewWebpart
             else
             {
                 date1 = curDate;
-                if (curView == 1) date2 = curDate.AddDays(nbrPeriods);
-                else if (curView == 2) date2 = curDate.AddDays(7 * nbrPeriods);
+                if (curView == AEFC_VIEW_DAY) date2 = curDate.AddDays(nbrPeriods);
+                else if (curView == AEFC_VIEW_WEEK) date2 = curDate.AddDays(7 * nbrPeriods);
                 else date2 = curDate.AddMonths(nbrPeriods);
             }
             if (navTitle != null)
             {
                 string title;
-                if (curView == 1) title = string.Format("{0:D}", curDate);
-                else if (curView == 2) title = weekOf + " " + string.Format("{0:d}", curDate);
+                if (curView == AEFC_VIEW_DAY) title = string.Format("{0:D}", curDate);
+                else if (curView == AEFC_VIEW_WEEK) title = weekOf + " " + string.Format("{0:d}", curDate);
                 else title = string.Format("{0:MMMM}", curDate) + (curDate.Year != DateTime.Today.Year || showCurrentYear ? " " + curDate.Year : "");
                 navTitle.Text = "&nbsp;&nbsp;" + title;
             }

@@ -64,7 +64,10 @@ namespace AECalendarListViewWebpart
         private string tempGroup = "";
         private string groupStyle = "font-weight:bold";
         private string imagePath = "/_layouts/images/AECalendarListViewWebpart/";
-        private int curView = 3;
+        private const int AEFC_VIEW_DAY = 1;
+        private const int AEFC_VIEW_WEEK = 2;
+        private const int AEFC_VIEW_MONTH = 3;
+        private int curView = AEFC_VIEW_MONTH;
         private string vsCurView = "";
         private string vsCurDate = "";
         private string groupBy = "";

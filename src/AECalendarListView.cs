@@ -531,14 +531,12 @@ namespace AECalendarListViewWebpart
         private void prevButton_Click(object sender, ImageClickEventArgs e)
         {
             if (trace) { debugLog += "<li><b>PrevButton clicked</b>"; }
-            ImageButton btn = (ImageButton)sender;
-            // curView 1 is the day view, 2 is the week view, and any other value is treated as the
-            // month view.
-            if (curView == 1)
+            // Any view other than the day and the week view is treated as the month view.
+            if (curView == AEFC_VIEW_DAY)
             {
                 curDate = curDate.AddDays(-1);
             }
-            else if (curView == 2)
+            else if (curView == AEFC_VIEW_WEEK)
             {
                 curDate = curDate.AddDays(-7);
             }
@@ -560,12 +558,11 @@ namespace AECalendarListViewWebpart
         private void nextButton_Click(object sender, ImageClickEventArgs e)
         {
             if (trace) { debugLog += "<li><b>NextButton clicked</b>"; }
-            ImageButton btn = (ImageButton)sender;
-            if (curView == 1)
+            if (curView == AEFC_VIEW_DAY)
             {
                 curDate = curDate.AddDays(1);
             }
-            else if (curView == 2)
+            else if (curView == AEFC_VIEW_WEEK)
             {
                 curDate = curDate.AddDays(7);
             }
@@ -584,32 +581,32 @@ namespace AECalendarListViewWebpart
         /// </summary>
         private void dayView_Click(object sender, ImageClickEventArgs e)
         {
-            curView = 1;
+            curView = AEFC_VIEW_DAY;
             curDate = DateTime.Today;
             ViewState[vsCurDate] = curDate.ToShortDateString();
-            ViewState[vsCurView] = 1;
+            ViewState[vsCurView] = AEFC_VIEW_DAY;
             if (trace) debugLog += "<li><b>DayView clicked:</b>" + curDate;
         }
 
         private void weekView_Click(object sender, ImageClickEventArgs e)
         {
-            curView = 2;
+            curView = AEFC_VIEW_WEEK;
             // Moves to the Monday of the current week: a Sunday goes back six days, a Wednesday two.
             curDate = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
             ViewState[vsCurDate] = curDate.ToShortDateString();
-            ViewState[vsCurView] = 2;
+            ViewState[vsCurView] = AEFC_VIEW_WEEK;
             overrideDateFilter = true;
             if (trace) debugLog += "<li><b>WeekView clicked:</b>" + curDate;
         }
 
         private void monthView_Click(object sender, ImageClickEventArgs e)
         {
-            curView = 3;
+            curView = AEFC_VIEW_MONTH;
             // Snaps to the first of the month that curDate is currently in, not today's month, so
             // switching to the month view keeps the month being browsed.
             curDate = new DateTime(curDate.Year, curDate.Month, 1, 0, 0, 0);
             ViewState[vsCurDate] = curDate.ToShortDateString();
-            ViewState[vsCurView] = 3;
+            ViewState[vsCurView] = AEFC_VIEW_MONTH;
             overrideDateFilter = true;
             if (trace) debugLog += "<li><b>MonthView clicked:</b>" + curDate;
         }
